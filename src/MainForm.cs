@@ -505,11 +505,11 @@ namespace WindowsFormsApp1
             {  // Step/Timer
                 rpmSetUpDown.Enabled = false;
                 myGroupBoxes[1].Enabled = true;
+                rpmSetUpDown.Minimum = 0;
                 rpmSetUpDown.Value = rpmTblUpDown[0].Value; myRev = (int)rpmSetUpDown.Value;
                 myCnt = (((int)timeTblUpDown[0, 0].Value) * 60) + (int)timeTblUpDown[0, 1].Value;
                 CoubterTB.Text = Sec_to_MMSS(myCnt);
                 myGroupBoxes[0].Text = "Step/Timer";
-                rpmSetUpDown.Minimum = 0;
                 // Remembers the default row colour so the Salmon highlight can be undone.
                 myColor = stepName[0].BackColor;
             }

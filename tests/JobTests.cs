@@ -166,5 +166,18 @@ namespace Tests
                 Assert.False(app.Get<CommPort>("myPort").IsOpen);
             }
         }
+
+        [Fact]
+        public void StepTimerShowsStepOneSpeedZeroAfterManual()
+        {
+            using (var app = new App())
+            {
+                app.Mode(1);
+                app.On(() => { var rpm = app.Get<NumericUpDown[]>("rpmTblUpDown")[0]; rpm.Value = 1000; rpm.DownButton(); });
+                app.Mode(0);
+                app.Mode(1);
+                Assert.Equal(0, app.On(() => app.Get<NumericUpDown>("rpmSetUpDown").Value));
+            }
+        }
     }
 }
