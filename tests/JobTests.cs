@@ -142,7 +142,7 @@ namespace Tests
                 app.Run();
                 app.CloseMessage();
                 Assert.Equal("Run", app.Text("RunStopBtn"));
-                Assert.False(app.Get<CommPort>("myPort").IsOpen);
+                Assert.False(app.On(() => app.Get<CommPort>("myPort").IsOpen));
                 Assert.True(app.On(() => app.Get<GroupBox[]>("myGroupBoxes")[2].Enabled));
             }
         }
@@ -163,7 +163,7 @@ namespace Tests
                 app.CloseMessage();
                 Assert.Equal(info, app.Text("InfoTB"));
                 Assert.Equal("Run", app.Text("RunStopBtn"));
-                Assert.False(app.Get<CommPort>("myPort").IsOpen);
+                Assert.False(app.On(() => app.Get<CommPort>("myPort").IsOpen));
             }
         }
 
