@@ -83,8 +83,7 @@ namespace Tests
         public void On(Action a) => Form.Invoke(a);
 
         /// <summary>Clicks without waiting, since the click may open a modal dialog.</summary>
-        public void Click(Button b) => Form.BeginInvoke((Action)b.PerformClick);
-        public void Click(string name, int i = -1) => Click(i < 0 ? Get<Button>(name) : Get<Button[]>(name)[i]);
+        public void Click(string name, int i = -1) => Form.BeginInvoke((Action)(i < 0 ? Get<Button>(name) : Get<Button[]>(name)[i]).PerformClick);
 
         public void Mode(int mode) => On(() => Get<ComboBox[]>("myComb")[1].SelectedIndex = mode);
 
