@@ -139,8 +139,8 @@ namespace WindowsFormsApp1
             finally
             {
                 // This runs on every outcome, so stale reply bytes never reach the next exchange
-                // and the mutex is always released.
-                this.DiscardInBuffer(); // データ受信バッファを破棄
+                // and the mutex is always released, even when the port is not open.
+                if (this.IsOpen) { this.DiscardInBuffer(); } // データ受信バッファを破棄
                 System.Threading.Thread.Sleep(5); // 5ms待機
                 mtx.ReleaseMutex();
             }

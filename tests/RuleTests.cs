@@ -46,11 +46,12 @@ namespace Tests
         }
 
         [Fact]
-        public void WriteReturnsAckNakAndNoAnswerCodesAndRetryWriteTriesTwice()
+        public void WriteReturnsAckNakNoAnswerAndFailureCodesAndRetryWriteTriesTwice()
         {
             using (var line = new Line())
             {
                 var port = new CommPort();
+                Assert.Equal(1, port.Write("SPD", "012"));
                 Assert.True(port.Open_Port(Line.Port));
                 Assert.Equal(0, port.Write("SPD", "012"));
                 Assert.Equal(21, port.Write("SPX", "012"));
