@@ -128,7 +128,7 @@ namespace WindowsFormsApp1
             InfoTB.Font = new Font("Arial", 12);
             InfoTB.Size = new System.Drawing.Size(240, 20);
             InfoTB.Location = new Point(160, 62);
-            CoubterTB.ReadOnly = true;
+            InfoTB.ReadOnly = true;
             myGroupBoxes[0].Controls.Add(InfoTB);
 
             // Step / Timer /////////////////////////////////////////////////
@@ -608,53 +608,62 @@ namespace WindowsFormsApp1
 
                     // Expected file: four lines of "rpm,min,sec," followed by "count,". Each field
                     // goes through Int32.Parse into a NumericUpDown, so it must be an integer
-                    // within that control's range.
+                    // within that control's range; otherwise the error is shown, and rows read
+                    // before it keep their new values.
                     System.IO.StreamReader sr = new System.IO.StreamReader(ofd.FileName, Encoding.GetEncoding("shift_jis"));
-
-                    for (int i = 0; i < 4; i++)
+                    try
                     {
-                        if (sr.EndOfStream) { break; }
-                        line = sr.ReadLine();
-                        cma = line.IndexOf(",");
-                        // A line without the needed comma ends the row loop. Rows read earlier
-                        // keep their new values.
-                        if (cma < 0) { break; }
-                        // RPM
-                        val = line.Substring(0, cma);
-                        decimal rp = (decimal)(Int32.Parse(val));
-                        rpmTblUpDown[i].Value = rp;
-                        previousValues[i] = rp;
-                        // min
-                        index = line.IndexOf(",", cma + 1);
-                        if (index < 0) { break; }
-                        // Example "1500,2,30,": cma is 4 and index is 6, so the minutes are "2"
-                        // (length 1). The next comma is at 9, so the seconds are "30".
-                        num = index - cma - 1;
-                        val = line.Substring(cma + 1, num);
-                        timeTblUpDown[i, 0].Value = (decimal)(Int32.Parse(val));
-                        // sec
-                        int len;
-                        cma = line.IndexOf(",", index + 1);
-                        // The trailing comma after the seconds is optional.
-                        if (cma < 0) { len = line.Length - index - 1; }
-                        else { len = cma - index - 1; }
-                        val = line.Substring(index + 1, len);
-                        timeTblUpDown[i, 1].Value = (decimal)(Int32.Parse(val));
-                    }
+                        for (int i = 0; i < 4; i++)
+                        {
+                            if (sr.EndOfStream) { break; }
+                            line = sr.ReadLine();
+                            cma = line.IndexOf(",");
+                            // A line without the needed comma ends the row loop. Rows read earlier
+                            // keep their new values.
+                            if (cma < 0) { break; }
+                            // RPM
+                            val = line.Substring(0, cma);
+                            decimal rp = (decimal)(Int32.Parse(val));
+                            rpmTblUpDown[i].Value = rp;
+                            previousValues[i] = rp;
+                            // min
+                            index = line.IndexOf(",", cma + 1);
+                            if (index < 0) { break; }
+                            // Example "1500,2,30,": cma is 4 and index is 6, so the minutes are "2"
+                            // (length 1). The next comma is at 9, so the seconds are "30".
+                            num = index - cma - 1;
+                            val = line.Substring(cma + 1, num);
+                            timeTblUpDown[i, 0].Value = (decimal)(Int32.Parse(val));
+                            // sec
+                            int len;
+                            cma = line.IndexOf(",", index + 1);
+                            // The trailing comma after the seconds is optional.
+                            if (cma < 0) { len = line.Length - index - 1; }
+                            else { len = cma - index - 1; }
+                            val = line.Substring(index + 1, len);
+                            timeTblUpDown[i, 1].Value = (decimal)(Int32.Parse(val));
+                        }
 
-                    // Count
-                    if (!sr.EndOfStream)
+                        // Count
+                        if (!sr.EndOfStream)
+                        {
+                            line = sr.ReadLine();
+                            cma = line.IndexOf(",");
+                            // The count line's trailing comma is optional too.
+                            if (cma < 0) { num = line.Length; }
+                            else { num = cma; }
+                            val = line.Substring(0, num);
+                            cntUpDown.Value = (decimal)(Int32.Parse(val));
+                        }
+                    }
+                    catch (Exception ex)
                     {
-                        line = sr.ReadLine();
-                        cma = line.IndexOf(",");
-                        // The count line's trailing comma is optional too.
-                        if (cma < 0) { num = line.Length; }
-                        else { num = cma; }
-                        val = line.Substring(0, num);
-                        cntUpDown.Value = (decimal)(Int32.Parse(val));
+                        MessageBox.Show(ex.Message);
                     }
-
-                    sr.Close();
+                    finally
+                    {
+                        sr.Close();
+                    }
                 }
             }
         }
