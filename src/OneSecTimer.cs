@@ -28,8 +28,8 @@ namespace WindowsFormsApp1
             if (myTimer.Enabled == false)
             {
                 Counter = 0;
-                // Only the Second field is compared; a 10 ms poll sees every change, so no second
-                // is missed.
+                // Only the Second field is compared. Each tick counts one second until mySecond
+                // catches up, so seconds spent while the UI thread was busy are not missed.
                 mySecond = DateTime.Now.Second; //  初期時刻（秒）を記憶　起動
                 myTimer.Enabled = true;
                 myTimer.Start();
@@ -54,7 +54,7 @@ namespace WindowsFormsApp1
         {
             if (mySecond != DateTime.Now.Second)
             {
-                mySecond = DateTime.Now.Second;
+                mySecond = (mySecond + 1) % 60;
                 if (Counter <= 0)
                 {   // 開始時刻記憶 
                     StartTime = DateTime.Now;
