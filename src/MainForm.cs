@@ -45,7 +45,7 @@ namespace WindowsFormsApp1
         decimal previousValue;
 
         // Count down
-        TextBox CoubterTB;
+        TextBox CounterTB;
         Button RunStopBtn;
         TextBox InfoTB;
 
@@ -104,14 +104,14 @@ namespace WindowsFormsApp1
             myGroupBoxes[0].Controls.Add(rpmSetUpDown);
 
             // Count Down
-            CoubterTB = new TextBox();
-            CoubterTB.Font = new Font("Arial", 14);
-            CoubterTB.Size = new System.Drawing.Size(110, 30);
-            CoubterTB.TextAlign = HorizontalAlignment.Center;
-            CoubterTB.Location = new Point(270, 21);
-            CoubterTB.ReadOnly = true;
-            CoubterTB.Text = Sec_to_MMSS(myCnt);
-            myGroupBoxes[0].Controls.Add(CoubterTB);
+            CounterTB = new TextBox();
+            CounterTB.Font = new Font("Arial", 14);
+            CounterTB.Size = new System.Drawing.Size(110, 30);
+            CounterTB.TextAlign = HorizontalAlignment.Center;
+            CounterTB.Location = new Point(270, 21);
+            CounterTB.ReadOnly = true;
+            CounterTB.Text = Sec_to_MMSS(myCnt);
+            myGroupBoxes[0].Controls.Add(CounterTB);
 
             // Run button
             RunStopBtn = new Button();
@@ -210,7 +210,7 @@ namespace WindowsFormsApp1
             }
             // Only step 1 gets a nonzero default time, one minute.
             timeTblUpDown[0, 0].Value = 1;
-            CoubterTB.Text = Sec_to_MMSS(0);
+            CounterTB.Text = Sec_to_MMSS(0);
 
             // cnt
             myLabel[1] = new Label();
@@ -356,7 +356,7 @@ namespace WindowsFormsApp1
             }
             InfoTB.Text = txt;
             myRev = (int)rpmSetUpDown.Value;
-            CoubterTB.Text = Sec_to_MMSS(myCnt);
+            CounterTB.Text = Sec_to_MMSS(myCnt);
 
             RunStopBtn.Text = "Stop";
             myGroupBoxes[1].Enabled = false;
@@ -482,7 +482,7 @@ namespace WindowsFormsApp1
             if (flg)
             {
                 myCnt = (((int)timeTblUpDown[0, 0].Value) * 60) + (int)timeTblUpDown[0, 1].Value;
-                CoubterTB.Text = Sec_to_MMSS(myCnt);
+                CounterTB.Text = Sec_to_MMSS(myCnt);
             }
 
         }
@@ -497,7 +497,7 @@ namespace WindowsFormsApp1
                 // Leaving Step/Timer resets the speed to 1500 and the counter to 0 before Minimum
                 // is raised to 1000.
                 rpmSetUpDown.Value = 1500; previousValue = 1500; myRev = 1500;
-                myCnt = 0; CoubterTB.Text = Sec_to_MMSS(myCnt);
+                myCnt = 0; CounterTB.Text = Sec_to_MMSS(myCnt);
                 myGroupBoxes[0].Text = "Manual";
                 rpmSetUpDown.Minimum = 1000;
             }
@@ -508,7 +508,7 @@ namespace WindowsFormsApp1
                 rpmSetUpDown.Minimum = 0;
                 rpmSetUpDown.Value = rpmTblUpDown[0].Value; myRev = (int)rpmSetUpDown.Value;
                 myCnt = (((int)timeTblUpDown[0, 0].Value) * 60) + (int)timeTblUpDown[0, 1].Value;
-                CoubterTB.Text = Sec_to_MMSS(myCnt);
+                CounterTB.Text = Sec_to_MMSS(myCnt);
                 myGroupBoxes[0].Text = "Step/Timer";
                 // Remembers the default row colour so the Salmon highlight can be undone.
                 myColor = stepName[0].BackColor;
@@ -540,7 +540,7 @@ namespace WindowsFormsApp1
                     { // ステップ時間が0ならスルー
                         if (!Step_Next()) { return; } // 次時間を調べる
                     }
-                    CoubterTB.Text = Sec_to_MMSS(myCnt);
+                    CounterTB.Text = Sec_to_MMSS(myCnt);
                     rpmSetUpDown.Value = rpmTblUpDown[myStep].Value;
                     myRev = (int)rpmSetUpDown.Value;
 
@@ -739,7 +739,7 @@ namespace WindowsFormsApp1
             if (myComb[1].SelectedIndex == 0)
             {   // Manual
                 myCnt++;
-                CoubterTB.Text = Sec_to_MMSS(myCnt);
+                CounterTB.Text = Sec_to_MMSS(myCnt);
                 // 回転速度変更
                 if (myRev != (int)rpmSetUpDown.Value)
                 {
@@ -766,7 +766,7 @@ namespace WindowsFormsApp1
                         }
 
                         // myCnt is 0 here, so the counter shows 00:00.
-                        CoubterTB.Text = Sec_to_MMSS(myCnt);
+                        CounterTB.Text = Sec_to_MMSS(myCnt);
                         return;
                     }
                     rpmSetUpDown.Value = rpmTblUpDown[myStep].Value;
@@ -788,7 +788,7 @@ namespace WindowsFormsApp1
                 }
 
                 /// カウンタ表示
-                CoubterTB.Text = Sec_to_MMSS(myCnt);
+                CounterTB.Text = Sec_to_MMSS(myCnt);
             }
 
             // 通信エラー処理

@@ -41,7 +41,7 @@ namespace Tests
             using (var app = new App())
             {
                 app.Run();
-                App.WaitFor(() => app.Text("CoubterTB") == "00:02");
+                App.WaitFor(() => app.Text("CounterTB") == "00:02");
                 var port = app.Get<CommPort>("myPort");
                 Assert.Equal(new object[] { 9600, 8, Parity.Even, StopBits.One }, new object[] { port.BaudRate, port.DataBits, port.Parity, port.StopBits });
                 Assert.Equal("Stop", app.Text("RunStopBtn"));
@@ -75,14 +75,14 @@ namespace Tests
                 SetRow(app, 2, 1000, 0, 1);
                 app.On(() => app.Get<NumericUpDown>("cntUpDown").Value = 2);
                 app.Run();
-                App.WaitFor(() => app.Text("CoubterTB") == "00:01" && Lit(app, 0));
+                App.WaitFor(() => app.Text("CounterTB") == "00:01" && Lit(app, 0));
                 App.WaitFor(() => Lit(app, 2));
                 Assert.False(Lit(app, 0));
                 App.WaitFor(() => app.Text("InfoTB").Contains("Count: 2"));
                 App.WaitFor(() => app.Text("RunStopBtn") == "Run" && line.Told.Length == 10, 15);
                 Assert.Equal(new[] { "SPD 011", "ROT 001", "SPD 012", "SPD 011", "SPD 010",
                     "SPD 011", "SPD 012", "SPD 011", "SPD 010", "ROT 000" }, line.Told);
-                Assert.Equal("00:00", app.Text("CoubterTB"));
+                Assert.Equal("00:00", app.Text("CounterTB"));
                 Assert.DoesNotContain(Enumerable.Range(0, 4), row => Lit(app, row));
 
                 // All rows at 0:00: nothing starts.
@@ -157,7 +157,7 @@ namespace Tests
             {
                 app.On(() => app.Get<NumericUpDown>("rpmSetUpDown").Value = 1000);
                 app.Run();
-                App.WaitFor(() => app.Text("CoubterTB") == "00:01");
+                App.WaitFor(() => app.Text("CounterTB") == "00:01");
                 if (deviceArgs == "") line.Pause();
                 app.On(() => app.Get<NumericUpDown>("rpmSetUpDown").Value = 1500);
                 app.CloseMessage();
