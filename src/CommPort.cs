@@ -34,14 +34,14 @@ namespace WindowsFormsApp1
         }
 
         // ポートのオープン・クローズ
-        public bool Open_Port(String port_mum)
+        public bool Open_Port(String port_name)
         {
             if (this.IsOpen)
             {
                 return true;
             }
 
-            this.PortName = port_mum;
+            this.PortName = port_name;
             this.BaudRate = 9600;
             this.ReadTimeout = 100;
             this.DataBits = 8;
