@@ -120,7 +120,7 @@ namespace WindowsFormsApp1
             RunStopBtn.Size = new System.Drawing.Size(100, 30);
             RunStopBtn.Location = new Point(40, 60);
             RunStopBtn.Text = "Run";
-            RunStopBtn.Click += new System.EventHandler(RunStopBtn_Clic);
+            RunStopBtn.Click += new System.EventHandler(RunStopBtn_Click);
             myGroupBoxes[0].Controls.Add(RunStopBtn);
 
             // Info text
@@ -243,9 +243,9 @@ namespace WindowsFormsApp1
                 myGroupBoxes[1].Controls.Add(myBtn[i]);
             }
             myBtn[0].Text = "Load";
-            myBtn[0].Click += new System.EventHandler(LoadBtn_Clic);
+            myBtn[0].Click += new System.EventHandler(LoadBtn_Click);
             myBtn[1].Text = "Save";
-            myBtn[1].Click += new System.EventHandler(SaveBtn_Clic);
+            myBtn[1].Click += new System.EventHandler(SaveBtn_Click);
 
             // 通信ポート選択,　モード選択 ///////////////////////////////////////////////////////////
             myGroupBoxes[2] = new GroupBox();
@@ -324,7 +324,7 @@ namespace WindowsFormsApp1
             return min.ToString("00") + ":" + sec.ToString("00");
         }
 
-        public static bool Is_FileExits(String file_name)
+        public static bool Is_FileExists(String file_name)
         {
             // An empty name counts as missing.
             if ((!file_name.Equals("")) && (System.IO.File.Exists(file_name)))
@@ -521,7 +521,7 @@ namespace WindowsFormsApp1
         /// On Run, the table is prepared, the port opened and the first speed accepted before the
         /// timer starts. If any of these fails, the form stays stopped.
         /// </summary>
-        private void RunStopBtn_Clic(object sender, EventArgs e)
+        private void RunStopBtn_Click(object sender, EventArgs e)
         {
             if (myRunning == false)
             {   // 動作中はない
@@ -572,7 +572,7 @@ namespace WindowsFormsApp1
         }
 
         // Load,saveボタン
-        private void LoadBtn_Clic(object sender, EventArgs e)
+        private void LoadBtn_Click(object sender, EventArgs e)
         {
             //OpenFileDialogクラスのインスタンスを作成
             OpenFileDialog ofd = new OpenFileDialog();
@@ -599,7 +599,7 @@ namespace WindowsFormsApp1
             {
                 String line = string.Empty;
 
-                if (Is_FileExits(ofd.FileName))
+                if (Is_FileExists(ofd.FileName))
                 {
                     int cma;
                     int num;
@@ -668,7 +668,7 @@ namespace WindowsFormsApp1
             }
         }
 
-        private void SaveBtn_Clic(object sender, EventArgs e)
+        private void SaveBtn_Click(object sender, EventArgs e)
         {
             //SaveFileDialogクラスのインスタンスを作成
             SaveFileDialog sfd = new SaveFileDialog();
@@ -689,7 +689,7 @@ namespace WindowsFormsApp1
                 Encoding enc = Encoding.GetEncoding("shift_jis"); // 文字コード
                 System.IO.StreamWriter sw;
 
-                if (Is_FileExits(sfd.FileName))
+                if (Is_FileExists(sfd.FileName))
                 {
                     // Only digits, commas and line breaks are written, so Shift-JIS here and
                     // CreateText's UTF-8 produce the same bytes.
