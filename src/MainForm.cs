@@ -99,7 +99,7 @@ namespace WindowsFormsApp1
             // stopped step can be shown.
             rpmSetUpDown.Minimum = 1000;
             rpmSetUpDown.Value = 1500;
-            previousValue = (int)rpmSetUpDown.Value;
+            previousValue = rpmSetUpDown.Value;
             rpmSetUpDown.ValueChanged += new EventHandler(NumericUpDown1_ValueChanged);
             myGroupBoxes[0].Controls.Add(rpmSetUpDown);
 
@@ -183,7 +183,7 @@ namespace WindowsFormsApp1
                 // A table speed is either 0 (stop) or 1000-2500; the handler jumps over 1-999.
                 rpmTblUpDown[i].Minimum = 0;
                 rpmTblUpDown[i].Value = 1500;
-                previousValues[i] = (int)rpmTblUpDown[i].Value;
+                previousValues[i] = rpmTblUpDown[i].Value;
                 rpmTblUpDown[i].ValueChanged += new EventHandler(NumericUpDown2_ValueChanged);
                 myGroupBoxes[1].Controls.Add(rpmTblUpDown[i]);
             }
@@ -623,7 +623,7 @@ namespace WindowsFormsApp1
                             if (cma < 0) { break; }
                             // RPM
                             val = line.Substring(0, cma);
-                            decimal rp = (decimal)(Int32.Parse(val));
+                            decimal rp = Int32.Parse(val);
                             rpmTblUpDown[i].Value = rp;
                             previousValues[i] = rp;
                             // min
@@ -633,7 +633,7 @@ namespace WindowsFormsApp1
                             // (length 1). The next comma is at 9, so the seconds are "30".
                             num = index - cma - 1;
                             val = line.Substring(cma + 1, num);
-                            timeTblUpDown[i, 0].Value = (decimal)(Int32.Parse(val));
+                            timeTblUpDown[i, 0].Value = Int32.Parse(val);
                             // sec
                             int len;
                             cma = line.IndexOf(",", index + 1);
@@ -641,7 +641,7 @@ namespace WindowsFormsApp1
                             if (cma < 0) { len = line.Length - index - 1; }
                             else { len = cma - index - 1; }
                             val = line.Substring(index + 1, len);
-                            timeTblUpDown[i, 1].Value = (decimal)(Int32.Parse(val));
+                            timeTblUpDown[i, 1].Value = Int32.Parse(val);
                         }
 
                         // Count
@@ -653,7 +653,7 @@ namespace WindowsFormsApp1
                             if (cma < 0) { num = line.Length; }
                             else { num = cma; }
                             val = line.Substring(0, num);
-                            cntUpDown.Value = (decimal)(Int32.Parse(val));
+                            cntUpDown.Value = Int32.Parse(val);
                         }
                     }
                     catch (Exception ex)

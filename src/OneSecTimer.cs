@@ -77,8 +77,7 @@ namespace WindowsFormsApp1
 
         public String Get_Counter() // カウンタ表示用
         {
-            int s = Counter;
-            TimeSpan ts = new TimeSpan(0, 0, s);
+            TimeSpan ts = new TimeSpan(0, 0, Counter);
             // hh is the hours part, so the display wraps after 24 hours.
             return ts.ToString(@"hh\:mm\:ss");
         }
