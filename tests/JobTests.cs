@@ -141,8 +141,8 @@ namespace Tests
             {
                 app.Run();
                 app.CloseMessage();
+                App.WaitFor(() => !app.On(() => app.Get<CommPort>("myPort").IsOpen));
                 Assert.Equal("Run", app.Text("RunStopBtn"));
-                Assert.False(app.On(() => app.Get<CommPort>("myPort").IsOpen));
                 Assert.True(app.On(() => app.Get<GroupBox[]>("myGroupBoxes")[2].Enabled));
             }
         }
@@ -161,7 +161,7 @@ namespace Tests
                 if (deviceArgs == "") line.Pause();
                 app.On(() => app.Get<NumericUpDown>("rpmSetUpDown").Value = 1500);
                 app.CloseMessage();
-                Assert.Equal(info, app.Text("InfoTB"));
+                App.WaitFor(() => app.Text("InfoTB") == info);
                 Assert.Equal("Run", app.Text("RunStopBtn"));
                 Assert.False(app.On(() => app.Get<CommPort>("myPort").IsOpen));
             }
