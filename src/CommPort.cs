@@ -13,7 +13,7 @@ namespace WindowsFormsApp1
         private const byte STX = 0x02; 	// 電文開始
         private const byte ETX = 0x03; 	// 電文終了
         private const byte ACK = 0x06; 	// 肯定応答
-        private const byte NAK = 0x15; 	// 受信エラー
+        public const byte NAK = 0x15; 	// 受信エラー
         private const byte SPC = 0x20; 	// スペース
 
         System.Threading.Mutex mtx = new System.Threading.Mutex();

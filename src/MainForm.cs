@@ -794,14 +794,14 @@ namespace WindowsFormsApp1
             // 通信エラー処理
             if (rc != 0)
             {
-                // Codes come from CommPort.Write: 21 is NAK and 255 is no reply, while code 1
+                // Codes come from CommPort.Write: NAK and 255 (no reply) add a reason, while code 1
                 // shows only the prefix. The port is closed before the UI stops, and no stop
                 // command is sent.
                 myPort.Close();
                 Stop_Ctrl();
                 Err_Msg();
                 String msg = "通信異常 ; ";
-                if (rc == 21) { msg += "データ不正"; }
+                if (rc == CommPort.NAK) { msg += "データ不正"; }
                 if (rc == 255) { msg += "応答なし"; }
                 InfoTB.Text = msg;
             }
